@@ -363,11 +363,11 @@ namespace KAVSDK7
         private static extern int kavef37(
             [MarshalAs(UnmanagedType.U4)] MONITOR_TYPE enMonitorType,
             ref KAV_MONITOR_SETTINGS pSettings,
-            [MarshalAs(UnmanagedType.U4)] bool bAllocStringBuffers);
+            [MarshalAs(UnmanagedType.Bool)] bool bAllocStringBuffers);
 
         [DllImport("kave7.dll", EntryPoint = "kavef38")]
         private static extern int kavef38(
-            [MarshalAs(UnmanagedType.U4)] bool bEnable);
+            [MarshalAs(UnmanagedType.Bool)] bool bEnable);
 
         /// <summary>
         /// The flag is read back as a 4-byte integer and converted to bool, so any nonzero value
@@ -375,7 +375,7 @@ namespace KAVSDK7
         /// </summary>
         [DllImport("kave7.dll", EntryPoint = "kavef39")]
         private static extern int kavef39(
-            [MarshalAs(UnmanagedType.U4)] ref bool pbEnabled);
+            [MarshalAs(UnmanagedType.Bool)] ref bool pbEnabled);
 
         [DllImport("kave7.dll", EntryPoint = "kavef40")]
         private static extern int kavef40(

@@ -1,0 +1,2 @@
+Sample.Alpha	Trojan	KAVSDK7-SAMPLE-ALPHA
+Sample.Beta	Worm	KAVSDK7-SAMPLE-BETA
