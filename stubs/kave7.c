@@ -81,12 +81,17 @@ static char *convert(const char *to, const char *from, const char *in, size_t le
     return out;
 }
 
-static char *to_utf8(const uint16_t *s)
+static size_t utf16_length(const uint16_t *s)
 {
     size_t n = 0;
     while (s[n])
         n++;
-    return convert("UTF-8", "UTF-16LE", (const char *)s, n * 2);
+    return n;
+}
+
+static char *to_utf8(const uint16_t *s)
+{
+    return convert("UTF-8", "UTF-16LE", (const char *)s, utf16_length(s) * 2);
 }
 
 static uint16_t *to_utf16(const char *s)
@@ -261,10 +266,7 @@ static int scan(const uint16_t *name, const char *path, stream *source, uint32_t
 static int copy_out(const char *text, uint32_t buf_len, uint16_t *buf, uint32_t *written)
 {
     uint16_t *wide = to_utf16(text);
-    uint32_t n = 0;
-    while (wide[n])
-        n++;
-    *written = n;
+    uint32_t n = *written = (uint32_t)utf16_length(wide);
     if (n >= buf_len) {
         free(wide);
         return KAVE_E_BUFFER;
