@@ -309,12 +309,16 @@ static int set_folder(char **kept, const uint16_t *folder)
     return KAVE_OK;
 }
 
-/* Whether a monitor type can be used; *status says why not (not initialized, unknown type). */
-static int monitor_slot(uint32_t type, int *status)
+/* Why a monitor type can't be used now (not initialized, unknown type, loaded or not as wanted); 0 when it can. */
+static int monitor_status(uint32_t type, int want_loaded)
 {
-    *status = !initialized ? KAVE_E_NOT_INITIALIZED
-            : type < 1 || type > MONITOR_TYPES ? KAVE_E_ARGUMENT : KAVE_OK;
-    return !*status;
+    if (!initialized)
+        return KAVE_E_NOT_INITIALIZED;
+    if (type < 1 || type > MONITOR_TYPES)
+        return KAVE_E_ARGUMENT;
+    if (monitors[type].loaded != want_loaded)
+        return want_loaded ? KAVE_E_MONITOR_NOT_LOADED : KAVE_E_MONITOR_LOADED;
+    return KAVE_OK;
 }
 
 int kavef01(const uint16_t *temp, const uint16_t *databases, uint32_t host, uint32_t scanners,
@@ -470,11 +474,9 @@ int kavef32(uint32_t object_id)
 
 int kavef33(uint32_t type, const uint32_t *settings, callback_t user_callback)
 {
-    int status;
-    if (!monitor_slot(type, &status))
+    int status = monitor_status(type, 0);
+    if (status)
         return status;
-    if (monitors[type].loaded)
-        return KAVE_E_MONITOR_LOADED;
     memcpy(monitors[type].header, settings, sizeof monitors[type].header);
     monitors[type].callback = user_callback;
     monitors[type].loaded = 1;
@@ -483,33 +485,27 @@ int kavef33(uint32_t type, const uint32_t *settings, callback_t user_callback)
 
 int kavef35(uint32_t type)
 {
-    int status;
-    if (!monitor_slot(type, &status))
+    int status = monitor_status(type, 1);
+    if (status)
         return status;
-    if (!monitors[type].loaded)
-        return KAVE_E_MONITOR_NOT_LOADED;
     memset(&monitors[type], 0, sizeof monitors[type]);
     return KAVE_OK;
 }
 
 int kavef36(uint32_t type, const uint32_t *settings)
 {
-    int status;
-    if (!monitor_slot(type, &status))
+    int status = monitor_status(type, 1);
+    if (status)
         return status;
-    if (!monitors[type].loaded)
-        return KAVE_E_MONITOR_NOT_LOADED;
     memcpy(monitors[type].header, settings, sizeof monitors[type].header);
     return KAVE_OK;
 }
 
 int kavef37(uint32_t type, uint32_t *settings, int alloc_string_buffers)
 {
-    int status;
-    if (!monitor_slot(type, &status))
+    int status = monitor_status(type, 1);
+    if (status)
         return status;
-    if (!monitors[type].loaded)
-        return KAVE_E_MONITOR_NOT_LOADED;
     memcpy(settings, monitors[type].header, sizeof monitors[type].header);
     return KAVE_OK;
 }
