@@ -208,7 +208,7 @@ namespace KAVSDK7
         /// bool is marshaled as a 4-byte integer here, not as a 1-byte value, to match the native
         /// field width.
         /// </summary>
-        [MarshalAs(UnmanagedType.U4)] public bool bOnlyIncomingMail;
+        [MarshalAs(UnmanagedType.Bool)] public bool bOnlyIncomingMail;
     }
 
 
@@ -343,7 +343,7 @@ namespace KAVSDK7
         [DllImport("kave7.dll", EntryPoint = "kavef33")]
         private static extern int kavef33(
             [MarshalAs(UnmanagedType.U4)] MONITOR_TYPE enMonitorType,
-            [MarshalAs(UnmanagedType.LPStruct)] KAV_MONITOR_SETTINGS pSettings,
+            [MarshalAs(UnmanagedType.AsAny)] object pSettings,
             [MarshalAs(UnmanagedType.FunctionPtr)] CallbackType pfnUserCallback);
 
         [DllImport("kave7.dll", EntryPoint = "kavef35")]
@@ -353,7 +353,7 @@ namespace KAVSDK7
         [DllImport("kave7.dll", EntryPoint = "kavef36")]
         private static extern int kavef36(
             [MarshalAs(UnmanagedType.U4)] MONITOR_TYPE enMonitorType,
-            [MarshalAs(UnmanagedType.LPStruct)] KAV_MONITOR_SETTINGS pSettings);
+            [MarshalAs(UnmanagedType.AsAny)] object pSettings);
 
         /// <summary>
         /// The last argument asks the engine to allocate the string buffers for the settings it
@@ -362,7 +362,7 @@ namespace KAVSDK7
         [DllImport("kave7.dll", EntryPoint = "kavef37")]
         private static extern int kavef37(
             [MarshalAs(UnmanagedType.U4)] MONITOR_TYPE enMonitorType,
-            ref KAV_MONITOR_SETTINGS pSettings,
+            [In, Out, MarshalAs(UnmanagedType.AsAny)] object pSettings,
             [MarshalAs(UnmanagedType.Bool)] bool bAllocStringBuffers);
 
         [DllImport("kave7.dll", EntryPoint = "kavef38")]
@@ -380,7 +380,7 @@ namespace KAVSDK7
         [DllImport("kave7.dll", EntryPoint = "kavef40")]
         private static extern int kavef40(
             [MarshalAs(UnmanagedType.LPWStr)] string pVirusName,
-            [MarshalAs(UnmanagedType.LPWStr)] ref string pCategory,
+            ref Win32OutString pCategory,
             [MarshalAs(UnmanagedType.U4)] uint dwCategoryBufLen);
 
         #endregion
@@ -592,10 +592,12 @@ namespace KAVSDK7
         }
 
         /// Load monitor component
-        public static int kaveLoadMonitor(MONITOR_TYPE enMonitorType,
-            KAV_MONITOR_SETTINGS pSettings,
-            CallbackType pfnUserCallback)
+        public static int kaveLoadMonitor<T>(MONITOR_TYPE enMonitorType,
+            T pSettings,
+            CallbackType pfnUserCallback) where T : struct
         {
+            // pSettings is the monitor's whole settings struct, such as
+            // KAV_FILE_MONITOR_SETTINGSW, and the engine reads all of it.
             return kavef33(enMonitorType, pSettings, pfnUserCallback);
         }
 
@@ -606,18 +608,22 @@ namespace KAVSDK7
         }
 
         /// Change monitor settings
-        public static int kaveSetMonitorSettings(MONITOR_TYPE enMonitorType,
-            KAV_MONITOR_SETTINGS pSettings)
+        public static int kaveSetMonitorSettings<T>(MONITOR_TYPE enMonitorType,
+            T pSettings) where T : struct
         {
             return kavef36(enMonitorType, pSettings);
         }
 
         /// Get monitor settings
-        public static int kaveGetMonitorSettings(MONITOR_TYPE enMonitorType,
-            ref KAV_MONITOR_SETTINGS pSettings)
+        public static int kaveGetMonitorSettings<T>(MONITOR_TYPE enMonitorType,
+            ref T pSettings) where T : struct
         {
-            // Always requests engine-allocated string buffers.
-            return kavef37(enMonitorType, ref pSettings, true);
+            // Always requests engine-allocated string buffers. The engine fills the whole settings
+            // struct, so it goes boxed and comes back from the box.
+            object settings = pSettings;
+            int ret = kavef37(enMonitorType, settings, true);
+            pSettings = (T)settings;
+            return ret;
         }
 
         /// Enable or disable automatic reloading of databases from custom directories
@@ -634,8 +640,13 @@ namespace KAVSDK7
 
         public static int kaveGetMalwareCategory(string pVirusName, ref string pCategory)
         {
-            // Tells the engine the category buffer holds 260 chars.
-            return kavef40(pVirusName, ref pCategory, 260);
+            // Tells the engine the category buffer holds 260 chars, the SizeConst of
+            // Win32OutString, as kaveGetDatabasesPath does.
+            Win32OutString tempBuffer = new Win32OutString() { Value = string.Empty };
+
+            int ret = kavef40(pVirusName, ref tempBuffer, 260);
+            pCategory = tempBuffer.Value;
+            return ret;
         }
 
         #endregion

@@ -15,6 +15,7 @@
 #include <dirent.h>
 #include <iconv.h>
 #include <limits.h>
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -29,7 +30,7 @@ enum {
     KAVE_E_NOT_INITIALIZED = 1,
     KAVE_E_ALREADY_INITIALIZED = 2,
     KAVE_E_PATH = 3,             /* a folder that doesn't exist or can't be read */
-    KAVE_E_ARGUMENT = 4,         /* a zero count, or a type outside its enum */
+    KAVE_E_ARGUMENT = 4,         /* a zero count, a type outside its enum, a settings size */
     KAVE_E_NOT_FOUND = 5,        /* an object ID that is not running, an unknown virus name */
     KAVE_E_NO_LICENSE = 6,
     KAVE_E_MONITOR_LOADED = 7,
@@ -44,7 +45,7 @@ enum { EVENT_DETECT = 0x04, EVENT_DELETED = 0x0C, EVENT_OBJECT_BEGIN = 0x101,
        EVENT_RELOAD_DATABASES_STARTED = 0x200, EVENT_RELOAD_DATABASES_FINISHED = 0x400 };
 enum { KAV_DELETE = 2, KAV_CLEAN_DELETE = 3 };
 enum { CLBK_CANCEL_OBJECT = 1, CLBK_CANCEL_ALL = 2, CLBK_SKIP_OBJECT = 6 };
-enum { CRITICAL_AREA_TYPES = 3, MONITOR_TYPES = 5 };
+enum { CRITICAL_AREA_TYPES = 3, MONITOR_TYPES = 5, FILE_MONITOR = 1 };
 
 typedef int (*callback_t)(uint32_t event, uint32_t param, const uint16_t *object_name,
                           const uint16_t *virus_name, uint32_t user_value, uint32_t object_id,
@@ -60,6 +61,17 @@ typedef struct stream {
 
 struct signature { char *name, *category, *pattern; };
 
+/* Monitor settings as the wrappers pass them: a header holding the whole struct's size and the
+   monitor type, then the monitor's own fields. The file monitor's struct is the largest, and the
+   only one holding strings. */
+struct monitor_header { uint32_t size, type; };
+struct file_monitor_settings {
+    struct monitor_header s;
+    uint32_t scanning_mode, cleaning_mode, timeout, size_limit_mb;
+    uint16_t *exclude_mask, *include_mask;
+    uint16_t reserved;
+};
+
 static int initialized, auto_reload, cancelled;
 static char *temp_folder, *databases_path;
 static uint32_t host_type, scanners_count, threads_count, queue_length;
@@ -68,7 +80,11 @@ static struct signature *signatures;
 static size_t signatures_count;
 static struct timespec loaded_newest;
 static uint32_t last_object_id, running_object_id;
-static struct { int loaded; uint32_t header[2]; callback_t callback; } monitors[MONITOR_TYPES + 1];
+static struct {
+    int loaded;
+    struct file_monitor_settings settings;
+    callback_t callback;
+} monitors[MONITOR_TYPES + 1];
 
 /* Converts len bytes of text from one encoding to another, ending it with two zero bytes. */
 static char *convert(const char *to, const char *from, const char *in, size_t len)
@@ -87,6 +103,12 @@ static size_t utf16_length(const uint16_t *s)
     while (s[n])
         n++;
     return n;
+}
+
+static uint16_t *copy_utf16(const uint16_t *s)
+{
+    size_t size = s ? (utf16_length(s) + 1) * sizeof *s : 0;
+    return s ? memcpy(malloc(size), s, size) : NULL;
 }
 
 static char *to_utf8(const uint16_t *s)
@@ -321,6 +343,37 @@ static int monitor_status(uint32_t type, int want_loaded)
     return KAVE_OK;
 }
 
+/* Copies a file monitor's masks into new strings, where the settings' size reaches them: the
+   marshaler frees the ones it handed in, and the ones it is handed back. */
+static void copy_masks(uint32_t type, struct file_monitor_settings *settings, uint32_t size)
+{
+    if (type != FILE_MONITOR || size < offsetof(struct file_monitor_settings, reserved))
+        return;
+    settings->exclude_mask = copy_utf16(settings->exclude_mask);
+    settings->include_mask = copy_utf16(settings->include_mask);
+}
+
+static void drop_settings(uint32_t type)
+{
+    if (type == FILE_MONITOR) {
+        free(monitors[type].settings.exclude_mask);
+        free(monitors[type].settings.include_mask);
+    }
+    memset(&monitors[type].settings, 0, sizeof monitors[type].settings);
+}
+
+/* Keeps the settings' size in bytes of them, which must hold the header and no more than the
+   largest settings struct. */
+static int keep_settings(uint32_t type, const struct monitor_header *settings)
+{
+    if (settings->size < sizeof *settings || settings->size > sizeof monitors[type].settings)
+        return KAVE_E_ARGUMENT;
+    drop_settings(type);
+    memcpy(&monitors[type].settings, settings, settings->size);
+    copy_masks(type, &monitors[type].settings, settings->size);
+    return KAVE_OK;
+}
+
 int kavef01(const uint16_t *temp, const uint16_t *databases, uint32_t host, uint32_t scanners,
             uint32_t threads, uint32_t queue, callback_t user_callback)
 {
@@ -354,6 +407,8 @@ int kavef03(void)
     databases_path = temp_folder = NULL;
     callback = NULL;
     auto_reload = 0;
+    for (uint32_t type = 1; type <= MONITOR_TYPES; type++)
+        drop_settings(type);
     memset(monitors, 0, sizeof monitors);
     initialized = 0;
     return KAVE_OK;
@@ -472,12 +527,11 @@ int kavef32(uint32_t object_id)
     return KAVE_OK;
 }
 
-int kavef33(uint32_t type, const uint32_t *settings, callback_t user_callback)
+int kavef33(uint32_t type, const struct monitor_header *settings, callback_t user_callback)
 {
     int status = monitor_status(type, 0);
-    if (status)
+    if (status || (status = keep_settings(type, settings)))
         return status;
-    memcpy(monitors[type].header, settings, sizeof monitors[type].header);
     monitors[type].callback = user_callback;
     monitors[type].loaded = 1;
     return KAVE_OK;
@@ -488,25 +542,32 @@ int kavef35(uint32_t type)
     int status = monitor_status(type, 1);
     if (status)
         return status;
+    drop_settings(type);
     memset(&monitors[type], 0, sizeof monitors[type]);
     return KAVE_OK;
 }
 
-int kavef36(uint32_t type, const uint32_t *settings)
+int kavef36(uint32_t type, const struct monitor_header *settings)
 {
     int status = monitor_status(type, 1);
-    if (status)
-        return status;
-    memcpy(monitors[type].header, settings, sizeof monitors[type].header);
-    return KAVE_OK;
+    return status ? status : keep_settings(type, settings);
 }
 
-int kavef37(uint32_t type, uint32_t *settings, int alloc_string_buffers)
+/* Copies the kept settings back, as far as the caller's size reaches, its strings into new
+   buffers (the wrapper always asks for that). */
+int kavef37(uint32_t type, struct file_monitor_settings *settings, int alloc_string_buffers)
 {
     int status = monitor_status(type, 1);
+    uint32_t size;
     if (status)
         return status;
-    memcpy(settings, monitors[type].header, sizeof monitors[type].header);
+    if (settings->s.size < sizeof settings->s)
+        return KAVE_E_ARGUMENT;
+    size = monitors[type].settings.s.size;
+    if (settings->s.size < size)
+        size = settings->s.size;
+    memcpy(settings, &monitors[type].settings, size);
+    copy_masks(type, settings, size);
     return KAVE_OK;
 }
 
@@ -526,20 +587,19 @@ int kavef39(int *enabled)
     return KAVE_OK;
 }
 
-int kavef40(const uint16_t *virus_name, uint16_t **category, uint32_t buf_len)
+int kavef40(const uint16_t *virus_name, uint16_t *category, uint32_t buf_len)
 {
     char *name;
+    uint32_t written;
     if (!initialized)
         return KAVE_E_NOT_INITIALIZED;
     name = to_utf8(virus_name);
     for (size_t i = 0; i < signatures_count; i++) {
         if (!strcmp(signatures[i].name, name)) {
             free(name);
-            *category = to_utf16(signatures[i].category);
-            return KAVE_OK;
+            return copy_out(signatures[i].category, buf_len, category, &written);
         }
     }
     free(name);
-    *category = NULL; /* the marshaler frees what it gets back, and what it handed in is not the stand-in's */
     return KAVE_E_NOT_FOUND;
 }

@@ -215,7 +215,7 @@ public class KaveFunctionsTests : IDisposable
         Assert.Equal(0, KaveFunctions.kaveGetMalwareCategory("Test.Beta", ref category));
         Assert.Equal("Worm", category);
         Assert.NotEqual(0, KaveFunctions.kaveGetMalwareCategory("Test.Unknown", ref category));
-        Assert.Null(category);
+        Assert.Equal("", category);
     }
 
     [Fact]
@@ -241,23 +241,38 @@ public class KaveFunctionsTests : IDisposable
     }
 
     [Fact]
-    public void FileMonitorKeepsItsSettingsWhileLoaded()
+    public void MonitorsKeepTheirWholeSettingsWhileLoaded()
     {
         Assert.Equal(0, Initialize(databases));
-        var settings = new KAV_MONITOR_SETTINGS { dwSettingsStructSize = 40, enType = MONITOR_TYPE.FILE_MONITOR };
-        var read = new KAV_MONITOR_SETTINGS();
+        var header = new KAV_MONITOR_SETTINGS { dwSettingsStructSize = (uint)Marshal.SizeOf(typeof(KAV_FILE_MONITOR_SETTINGSW)), enType = MONITOR_TYPE.FILE_MONITOR };
+        var settings = new KAV_FILE_MONITOR_SETTINGSW
+        {
+            s = header, dwScanningMode = 1, dwCleaningMode = KaveConstants.KAV_DELETE, dwTimeout = 30, dwSizeLimitMB = 8,
+            pExcludeMask = "*.log", pIncludeMask = "*.exe"
+        };
+        var read = new KAV_FILE_MONITOR_SETTINGSW { s = header };
         Assert.NotEqual(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, ref read));
         Assert.Equal(0, KaveFunctions.kaveLoadMonitor(MONITOR_TYPE.FILE_MONITOR, settings, callback));
         Assert.NotEqual(0, KaveFunctions.kaveLoadMonitor(MONITOR_TYPE.FILE_MONITOR, settings, callback));
         Assert.Equal(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, ref read));
         Assert.Equal(settings, read);
 
-        settings.dwSettingsStructSize = 48;
+        settings.dwTimeout = 60;
+        settings.pIncludeMask = "*.dll";
+        read = new KAV_FILE_MONITOR_SETTINGSW { s = header };
         Assert.Equal(0, KaveFunctions.kaveSetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, settings));
         Assert.Equal(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, ref read));
         Assert.Equal(settings, read);
         Assert.Equal(0, KaveFunctions.kaveUnloadMonitor(MONITOR_TYPE.FILE_MONITOR));
         Assert.NotEqual(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, ref read));
+
+        var pop3 = new KAV_POP3_MONITOR_SETTINGS { s = header, dwTimeout = 5, bOnlyIncomingMail = true };
+        pop3.s.dwSettingsStructSize = (uint)Marshal.SizeOf(typeof(KAV_POP3_MONITOR_SETTINGS));
+        pop3.s.enType = MONITOR_TYPE.POP3_MONITOR;
+        var pop3Read = new KAV_POP3_MONITOR_SETTINGS { s = pop3.s };
+        Assert.Equal(0, KaveFunctions.kaveLoadMonitor(MONITOR_TYPE.POP3_MONITOR, pop3, callback));
+        Assert.Equal(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.POP3_MONITOR, ref pop3Read));
+        Assert.Equal(pop3, pop3Read);
     }
 
     /// An IStream over a byte array: the wrapper leaves wrapping a stream to its caller.
