@@ -107,8 +107,11 @@ static size_t utf16_length(const uint16_t *s)
 
 static uint16_t *copy_utf16(const uint16_t *s)
 {
-    size_t size = s ? (utf16_length(s) + 1) * sizeof *s : 0;
-    return s ? memcpy(malloc(size), s, size) : NULL;
+    size_t size;
+    if (!s)
+        return NULL;
+    size = (utf16_length(s) + 1) * sizeof *s;
+    return memcpy(malloc(size), s, size);
 }
 
 static char *to_utf8(const uint16_t *s)
