@@ -266,10 +266,9 @@ public class KaveFunctionsTests : IDisposable
         Assert.Equal(0, KaveFunctions.kaveUnloadMonitor(MONITOR_TYPE.FILE_MONITOR));
         Assert.NotEqual(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.FILE_MONITOR, ref read));
 
-        var pop3 = new KAV_POP3_MONITOR_SETTINGS { s = header, dwTimeout = 5, bOnlyIncomingMail = true };
-        pop3.s.dwSettingsStructSize = (uint)Marshal.SizeOf(typeof(KAV_POP3_MONITOR_SETTINGS));
-        pop3.s.enType = MONITOR_TYPE.POP3_MONITOR;
-        var pop3Read = new KAV_POP3_MONITOR_SETTINGS { s = pop3.s };
+        var pop3Header = new KAV_MONITOR_SETTINGS { dwSettingsStructSize = (uint)Marshal.SizeOf(typeof(KAV_POP3_MONITOR_SETTINGS)), enType = MONITOR_TYPE.POP3_MONITOR };
+        var pop3 = new KAV_POP3_MONITOR_SETTINGS { s = pop3Header, dwTimeout = 5, bOnlyIncomingMail = true };
+        var pop3Read = new KAV_POP3_MONITOR_SETTINGS { s = pop3Header };
         Assert.Equal(0, KaveFunctions.kaveLoadMonitor(MONITOR_TYPE.POP3_MONITOR, pop3, callback));
         Assert.Equal(0, KaveFunctions.kaveGetMonitorSettings(MONITOR_TYPE.POP3_MONITOR, ref pop3Read));
         Assert.Equal(pop3, pop3Read);
